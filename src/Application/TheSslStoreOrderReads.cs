@@ -4,7 +4,6 @@ using Hostpanel.Sdk.Plugins.Certificates;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Results;
-using Hostpanel.Sdk.Plugins.Validation;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain.Enums;

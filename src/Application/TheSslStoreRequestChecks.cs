@@ -33,7 +33,7 @@ internal static class TheSslStoreRequestChecks
         // Any method outside these three is refused.
         return dcv.Method switch
         {
-            CertificateDcvMethod.Dnsa or CertificateDcvMethod.Dnscn or CertificateDcvMethod.Email => null,
+            CertificateDcvMethod.File or CertificateDcvMethod.Dns or CertificateDcvMethod.Email => null,
             _ => PanelRefusalReason.MissingCustomerData
         };
     }

@@ -55,12 +55,12 @@ public static class TheSslStoreOrderStates
     }
 
     /// <summary>
-    /// Approved, Revoked and Expired all imply validation once passed; Rejected fails it; every
+    /// Issued, Revoked and Expired all imply validation once passed; Rejected fails it; every
     /// other state, Cancelled included, leaves steps Pending.
     /// </summary>
     private static CertificateValidationStepStatus StepStatusOf(CertificateStatus status) => status switch
     {
-        CertificateStatus.Approved or CertificateStatus.Revoked or CertificateStatus.Expired =>
+        CertificateStatus.Issued or CertificateStatus.Revoked or CertificateStatus.Expired =>
             CertificateValidationStepStatus.Passed,
         CertificateStatus.Rejected => CertificateValidationStepStatus.Failed,
         _ => CertificateValidationStepStatus.Pending,

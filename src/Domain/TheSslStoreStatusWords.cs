@@ -64,7 +64,7 @@ public static class TheSslStoreStatusWords
         => majorStatus?.Trim().ToLowerInvariant() switch
         {
             Pending => CertificateStatus.Pending,
-            Active or Issued or Valid or Reissued or Complete or Completed => CertificateStatus.Approved,
+            Active or Issued or Valid or Reissued or Complete or Completed => CertificateStatus.Issued,
             Refunded or Cancelled => CertificateStatus.Cancelled,
             Rejected or OrderRejected or GenerationFailed => CertificateStatus.Rejected,
             Revoked => CertificateStatus.Revoked,
