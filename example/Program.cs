@@ -62,7 +62,7 @@ while (Console.ReadLine() is { } line)
                 await provider.FindOrderAsync(new CertificateFindContext(server, words[1]), ct)),
             "status" => await provider.GetStatusAsync(new PanelAccountContext(server, Service(Arg(words, 1))), ct),
             "download" => await provider.DownloadAsync(new PanelAccountContext(server, Service(Arg(words, 1))), ct),
-            "reissue" => Keep(words[1], await provider.ReissueAsync(
+            "reissue" => Keep(Arg(words, 1), await provider.ReissueAsync(
                 new CertificateReissueContext(
                     server, Service(Arg(words, 1)), File.ReadAllText(Arg(words, 3)), Arg(words, 2),
                     DcvOf(Arg(words, 4), words[2]), SansOf(words, 5)),
@@ -89,7 +89,9 @@ while (Console.ReadLine() is { } line)
 CertificateOrderContext OrderOf(string[] words, int at)
 {
     var organisation = words.Length > at + 8
-        ? JsonSerializer.Deserialize<CertificateOrganizationContact>(File.ReadAllText(words[at + 8]))
+        ? JsonSerializer.Deserialize<CertificateOrganizationContact>(
+            File.ReadAllText(words[at + 8]),
+            new JsonSerializerOptions { RespectRequiredConstructorParameters = true, RespectNullableAnnotations = true })
         : null;
     serviceOfReference[Arg(words, at + 1)] = Arg(words, at);
     return new CertificateOrderContext(
