@@ -58,7 +58,7 @@ public sealed class TheSslStoreSandboxApi : HttpMessageHandler
             "/rest/order/certificaterevokerequest/" => Revoke,
             _ => null,
         };
-        if (request.Method != HttpMethod.Post || operation is null)
+        if (operation is null)
             return new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request };
 
         var body = JsonNode.Parse(await request.Content!.ReadAsStringAsync(ct))!.AsObject();
