@@ -70,8 +70,8 @@ internal static class Panel
 
     public static string Csr(string commonName = CommonName)
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256).CreateSigningRequestPem();
+        using var key = RSA.Create(2048);
+        return new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
     }
 
     public static CertificateOrderContext Order(

@@ -215,7 +215,8 @@ public sealed class TheSslStoreSandboxApi : HttpMessageHandler
         csr.CertificateExtensions.Add(names.Build());
 
         var now = DateTimeOffset.UtcNow;
-        using var leaf = csr.Create(_intermediate, now.AddMinutes(-5), now.AddMonths(order.Months), Serial());
+        using var leaf = csr.Create(_intermediate.SubjectName, X509SignatureGenerator.CreateForECDsa(_intermediate.GetECDsaPrivateKey()!),
+            now.AddMinutes(-5), now.AddMonths(order.Months), Serial());
         order.LeafPem = leaf.ExportCertificatePem();
         order.Status = Issued;
     }
