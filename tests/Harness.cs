@@ -68,10 +68,10 @@ internal static class Panel
             new SandboxPanelTransport(api),
             store ?? new InMemoryPluginStore());
 
-    public static string Csr(string commonName = CommonName)
+    public static string Csr()
     {
         using var key = RSA.Create(2048);
-        return new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
+        return new CertificateRequest($"CN={CommonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
     }
 
     public static CertificateOrderContext Order(
