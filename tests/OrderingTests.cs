@@ -1,6 +1,7 @@
 using Hostpanel.Sdk.Plugins.Enums;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.TheSslStore.Domain.Exceptions;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Infrastructure.Storage;
 using TheSslStoreSandbox;
 using static Renrelia.Hostpanel.Plugins.TheSslStore.Tests.Panel;
@@ -80,13 +81,13 @@ public sealed class OrderingTests
     }
 
     /// <summary>An API that holds order 7 in the given status and answers refunds and revocations as told.</summary>
-    private static Recorded Api(string status, string refund = """{"RefundRequestID":"R1","isRefundApproved":false}""", string? refundStatus = null, bool revokeRefused = false) =>
+    private static Recorded Api(string status, string refund = """{"RefundRequestID":"R1","isRefundApproved":false}""", string? refundStatus = null, string revoke = "{}") =>
         Recorded.Answering(path => path switch
         {
             "order/status/" => $$$"""{"TheSSLStoreOrderID":"7","OrderStatus":{"MajorStatus":"{{{status}}}"}}""",
             "order/refundrequest/" => refund,
             "order/refundstatus/" => refundStatus ?? refund,
-            _ => revokeRefused ? """{"AuthResponse":{"isError":true}}""" : "{}",
+            _ => revoke,
         });
 
     private const string Refused = """{"AuthResponse":{"isError":true}}""";
@@ -129,11 +130,13 @@ public sealed class OrderingTests
     }
 
     [Fact]
-    public async Task A_revocation_is_asked_for_once_and_a_refused_one_drops_its_mark()
+    public async Task A_revocation_is_asked_for_once_and_a_refused_or_failed_one_drops_its_mark()
     {
-        var refusing = Api("active", revokeRefused: true);
+        var refusing = Api("active", revoke: Refused);
         var refused = await Provider(refusing, _store).RevokeAsync(Action("7"), default);
         var unmarked = await _store.GetAsync(TheSslStoreStoreKeys.Revoke("7"), default);
+        await Assert.ThrowsAsync<TheSslStoreApiException>(
+            () => Provider(Api("active", revoke: "<html></html>"), _store).RevokeAsync(Action("7"), default));
         var api = Api("active");
         var provider = Provider(api, _store);
 

@@ -1,6 +1,7 @@
 using Renrelia.Hostpanel.Plugins.TheSslStore.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain;
 using Renrelia.Hostpanel.Plugins.TheSslStore.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.TheSslStore.Domain.Exceptions;
 
 using Microsoft.Extensions.Logging;
 
@@ -84,15 +85,27 @@ internal sealed class TheSslStoreTerminationOperations
                 return PanelActionResult.Refused(PanelRefusalReason.NotRequestable);
         }
 
-        // One revocation is requested per order; the mark is forgotten again when TheSSLStore refuses it.
+        // One revocation is requested per order; the mark is forgotten again when TheSSLStore refuses
+        // it or the request fails.
         if (await map.IsRevokeRequestedAsync(orderId, ct))
             return PanelActionResult.Pending();
 
-        // The mark is saved before the request, so a repeat call while it is in flight, or after
-        // its answer was lost, gets Pending rather than a second revocation.
+        // The mark is saved before the request, so a repeat call while it is in flight gets Pending
+        // rather than a second revocation. A request that fails, its answer lost or unusable, drops
+        // the mark, so a later call asks again rather than waiting on a revocation never made.
         await map.SaveRevokeAsync(orderId, ct);
 
-        var request = await api.RequestRevokeAsync(orderId, ct);
+        TheSslStoreResult<TheSslStoreOrder> request;
+        try
+        {
+            request = await api.RequestRevokeAsync(orderId, ct);
+        }
+        catch (TheSslStoreApiException)
+        {
+            await map.ForgetRevokeAsync(orderId, ct);
+            throw;
+        }
+
         if (request.IsRefused)
         {
             await map.ForgetRevokeAsync(orderId, ct);
