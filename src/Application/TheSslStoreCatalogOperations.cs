@@ -73,7 +73,7 @@ internal sealed class TheSslStoreCatalogOperations
         {
             // One product query is enough to prove that the credentials and endpoint answer; its
             // products are not used.
-            var probe = await api.QueryProductsAsync(1, ct);
+            var probe = await api.QueryProductsAsync(TheSslStoreProductTypes.DomainValidated, ct);
             return probe.IsRefused
                 ? PanelConnectionTestResult.Failed(PanelConnectionOutcome.Rejected)
                 : PanelConnectionTestResult.Connected();
