@@ -88,7 +88,7 @@ public static class TheSslStoreOrderStates
                     ? name[WildcardPrefix.Length..]
                     : name)
                 .Distinct(StringComparer.Ordinal)
-                .Select((string name) => new CertificateValidationStep(
+                .Select(name => new CertificateValidationStep(
                     DnsName: name,
                     Method: CertificateDcvMethod.File,
                     Status: status)
